@@ -1,0 +1,183 @@
+using System.Text;
+using MideRio.DatabaseEntities;
+using MideRio.PacketHandlers;
+using VRageMath;
+
+namespace MideRio.Torch;
+
+public static class SectorTree
+{
+    private static SerializedSector? _root;
+
+    internal static void CreateTree(List<SerializedSector> sectors)
+    {
+        foreach (var sector in sectors)
+        {
+            if (_root == null)
+                _root = sector;
+            else
+                InsertSector(sector, _root);
+        }
+
+        UpdateRoot();
+    }
+
+    internal static double ShittyDistanceSquared(SerializedVector3D value1, Vector3D value2)
+    {
+        double num1 = (double)value1.X - value2.X;
+        double num2 = (double)value1.Y - value2.Y;
+        double num3 = (double)value1.Z - value2.Z;
+        return num1 * num1 + num2 * num2 + num3 * num3;
+    }
+
+    internal static double ShittyDistance(SerializedVector3D value1, Vector3D value2)
+    {
+        return Math.Sqrt(ShittyDistanceSquared(value1, value2));
+    }
+
+    internal static void InsertSector(SerializedSector sector)
+    {
+        if (_root == null)
+            return;
+        InsertSector(sector, _root);
+        UpdateRoot();
+    }
+
+    private static void InsertSector(SerializedSector sector, SerializedSector root)
+    {
+        if (sector.SectorRadius > (double)root.SectorRadius
+            && SerializedVector3D.DistanceSquared(sector.SectorCenter, root.SectorCenter) <=
+            sector.SectorRadius *
+            (double)sector.SectorRadius)
+        {
+            root.Parent = sector;
+            (sector.Children ??= []).Add(root);
+        }
+        else
+        {
+            List<SerializedSector> source = root.Children ?? (root.Children = []);
+            using var enumerator = new List<SerializedSector>(source).GetEnumerator();
+            while (enumerator.MoveNext())
+            {
+                SerializedSector sector1 = enumerator.Current;
+                if (sector.SectorRadius < sector1.SectorRadius
+                    && SerializedVector3D.DistanceSquared(sector.SectorCenter, sector1.SectorCenter) <=
+                    sector1.SectorRadius *
+                    sector1.SectorRadius)
+                {
+                    InsertSector(sector, sector1);
+                    return;
+                }
+
+                if (sector.SectorRadius >= sector1.SectorRadius &&
+                    SerializedVector3D.DistanceSquared(sector.SectorCenter, sector1.SectorCenter) <=
+                    sector.SectorRadius
+                    * sector.SectorRadius)
+                {
+                    sector1.Parent = sector;
+                    (sector.Children ??= []).Add(sector1);
+                    root.Children.Remove(sector1);
+                }
+            }
+
+            //child is not completely inside any other sector -> add it to our root
+            sector.Parent = root;
+            root.Children.Add(sector);
+        }
+    }
+
+    private static void UpdateRoot()
+    {
+        if (_root == null)
+            return;
+        var currentRoot = _root;
+        for (int index = 0; index < Plugin.KnownSectors.Count; ++index)
+        {
+            if (currentRoot.Parent == null)
+                break;
+            currentRoot = currentRoot.Parent;
+        }
+
+        _root = currentRoot;
+    }
+
+    internal static SerializedSector? GetSector(Vector3D point)
+    {
+        return _root != null ? GetSector(point, _root) : null;
+    }
+
+    private static SerializedSector GetSector(Vector3D point, SerializedSector root)
+    {
+        var serializedSector = root;
+        foreach (var sector in serializedSector.Children ??= [])
+        {
+            if (!(ShittyDistanceSquared(sector.SectorCenter, point) <=
+                  (double)sector.SectorRadius * sector.SectorRadius))
+                continue;
+            return GetSector(point, sector);
+        }
+
+        return root;
+    }
+
+    internal static void ClearTree()
+    {
+        if (_root == null)
+            return;
+        ClearTree(_root);
+        _root = null;
+    }
+
+    private static void ClearTree(SerializedSector root)
+    {
+        root.Parent = null;
+        if (root.Children == null || root.Children.Count == 0)
+            return;
+        foreach (var sector in root.Children)
+            ClearTree(sector);
+        root.Children.Clear();
+    }
+
+    internal static string PrintBasicTree()
+    {
+        var stringBuilder = new StringBuilder();
+        if (_root?.Children != null)
+        {
+            foreach (var serializedSector in _root.Children)
+            {
+                stringBuilder.Append($"{serializedSector.Nickname}, ");
+            }
+        }
+
+        return $"Root: {_root?.Nickname}, Children -> {stringBuilder}";
+    }
+
+    internal static double GetDistanceToNearestSector(Vector3D position, SerializedSector root,
+        out SerializedSector? sector)
+    {
+        double num1;
+        if (root.Parent != null)
+        {
+            num1 = root.SectorRadius - ShittyDistance(root.SectorCenter, position);
+            sector = root.Parent;
+        }
+        else
+        {
+            num1 = double.MaxValue;
+            sector = null;
+        }
+
+        if (root.Children == null)
+            return num1;
+        foreach (SerializedSector child in root.Children)
+        {
+            double num2 = ShittyDistance(child.SectorCenter, position) - child.SectorRadius;
+            if (num2 >= num1)
+                continue;
+            num1 = num2;
+            sector = child;
+        }
+
+        return num1;
+    }
+}
