@@ -23,6 +23,7 @@ public static class StartupSync
         new GpsProcessor(),
         new BanProcessor(),
         new PlanetProcessor(),
+        new GameTimeProcessor(),
     };
 
     [ReflectedMethodInfo(typeof(MyLocalCache), nameof(MyLocalCache.LoadCheckpoint))] 

@@ -65,6 +65,7 @@ public class Plugin : TorchPluginBase
         sessionManager.AddFactory(s => new BoundaryManager(s.Torch));
         sessionManager.AddFactory(s => new SectorStatusManager(s.Torch));
         sessionManager.AddFactory(s => new StartupManager(s.Torch));
+        sessionManager.AddFactory(s => new ClientCommunicationManager(s.Torch));
     }
 
     public override void Dispose()

@@ -53,7 +53,7 @@ internal class SocketConnection
         }
     }
 
-    private static void Listener_NetworkReceiveEvent(NetPeer peer, NetPacketReader reader, DeliveryMethod deliveryMethod)
+    private static void Listener_NetworkReceiveEvent(NetPeer peer, NetPacketReader reader, byte channel, DeliveryMethod deliveryMethod)
     {
         try
         {
@@ -87,7 +87,7 @@ internal class SocketConnection
             SectorGroup = Plugin.Config.SectorGroup,
             Online = Ready,
         }));
-        Plugin.Log.Info($"connected to {peer.EndPoint}");
+        Plugin.Log.Info($"connected to {peer}");
     }
     private  static void Listener_PeerDisconnectedEvent(NetPeer peer, DisconnectInfo disconnectInfo)
     {
@@ -110,7 +110,7 @@ internal class SocketConnection
     public static void SendRPCCall(uint id, params object[] parameters)
     {
         if (RPCCallResolver.ExecutingMethods.Contains(id)) return;
-        SendPacket(PacketOperation.RPC, RPCCallResolver.SerializeRPCCall(id, new JsonArray(parameters.Select(b => JsonSerializer.SerializeToNode(b, b.GetType())).ToArray())));
+        SendPacket(PacketOperation.RPC, RPCCallResolver.SerializeRPCCall(id, new JsonArray(parameters.Select(b => JsonSerializer.SerializeToNode(b, b.GetType(), RPCCallResolver.Options)).ToArray())));
     }
 
     public static void SendPacket(PacketOperation operation, byte[] payload)

@@ -45,7 +45,7 @@ class GpsHooks
             new CodeInstruction(OpCodes.Ldloc_3),
             CodeInstruction.CallClosure<Action<long, int, MyGps>>((playerId, oldHash, gps) =>
             {
-                SocketConnection.SendRPCCall(3003u, playerId, oldHash, ToGps(gps));
+                SocketConnection.SendRPCCall(3003u, playerId, ToGps(gps), oldHash);
             })
         });
 

@@ -3,7 +3,6 @@ using Sandbox.Game.SessionComponents;
 using Sandbox.Game.World;
 using Sandbox.Game.World.Generator;
 using HarmonyLib;
-using MideRio.Torch.WriteDelegators;
 using Torch.Utils;
 using VRage;
 using VRage.Game;

@@ -13,7 +13,7 @@ namespace MideRio.Torch.Patches;
 [HarmonyPatch(typeof(MyGuiScreenMedicals), nameof(MyGuiScreenMedicals.RefreshRespawnPointsRequest))]
 public class RefreshRespawnPointPatch
 {
-    public static readonly ConcurrentDictionary<long, List<(MySpaceRespawnComponent.MyRespawnPointInfo, int)>> RespawnPointsCache = new();
+    public static readonly ConcurrentDictionary<long, List<(MySpaceRespawnComponent.MyRespawnPointInfo respawnPoint, int sourceSector)>> RespawnPointsCache = new();
 
     [ReflectedMethodInfo(typeof(MyGuiScreenMedicals), nameof(MyGuiScreenMedicals.RequestRespawnPointsResponse))]
     public static MethodInfo RequestRespawnPointsResponseMethod = null;

@@ -73,6 +73,12 @@ namespace MideRio.Torch.RPC
             }
         }
 
+        [RPCCallee(RPCCalleeCodes.Save)]
+        public static void OnSaveRequest()
+        {
+            MySession.Static.Save();
+        }
+
         [RPCCallee(RPCCalleeCodes.CommandRequest)]
         public static void OnCommandRequest(string command, string responseToken)
         {

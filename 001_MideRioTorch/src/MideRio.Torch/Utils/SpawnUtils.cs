@@ -8,13 +8,11 @@ using Sandbox.Engine.Multiplayer;
 using Sandbox.Engine.Networking;
 using Sandbox.Game.Entities;
 using Sandbox.Game.Entities.Character;
-using Sandbox.Game.Entities.Character.Components;
 using Sandbox.Game.GameSystems;
 using Sandbox.Game.Multiplayer;
 using Sandbox.Game.World;
 using Sandbox.Game.World.Generator;
 using SpaceEngineers.Game.ModAPI.Ingame;
-using SpaceEngineers.ObjectBuilders.Gui;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -32,9 +30,6 @@ using VRage.Network;
 using VRage.ObjectBuilders;
 using VRageMath;
 using Sandbox.Game.Entities.Blocks;
-using PlaneD = VRageMath.PlaneD;
-using RayD = VRageMath.RayD;
-using Steamworks;
 
 namespace MideRio.Torch.Utils
 {

@@ -44,6 +44,7 @@ internal static class GpsRPCCalls
 			IsObjective = gps.IsObjective,
 			IsContainerGPS = gps.IsContainerGps,
 			EntityId = gps.EntityId ?? 0,
+			Hash = gps.Hash,
 		};
 	}
 }

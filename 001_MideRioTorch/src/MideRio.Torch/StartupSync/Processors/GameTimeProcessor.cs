@@ -5,7 +5,7 @@ namespace MideRio.Torch.StartupSync.Processors;
 
 internal class GameTimeProcessor : IProcessor
 {
-    public void Load(MyObjectBuilder_Checkpoint checkpoint, MyObjectBuilder_Sector sector, SyncData data)
+    public void Load(MyObjectBuilder_Checkpoint checkpoint, SyncData data)
     {
         checkpoint.ElapsedGameTime = (DateTime.Now - data.StartupTime).Ticks;
     }
@@ -14,7 +14,7 @@ internal class GameTimeProcessor : IProcessor
     {
     }
 
-    public void Clear(MyObjectBuilder_Checkpoint checkpoint, MyObjectBuilder_Sector sector)
+    public void Clear(MyObjectBuilder_Checkpoint checkpoint)
     {
         if (checkpoint == null) return;
         checkpoint.ElapsedGameTime = 0;
