@@ -45,6 +45,9 @@ namespace Sandbox.Game.World
 
 		public static void Load(string sessionPath)
 		{
+			var config = Path.Combine(sessionPath, "SpaceEngineers-Dedicated.cfg");
+			if (File.Exists(config))
+				using (var stream = File.OpenRead(config)) MySandboxGame.ConfigDedicated = (MyConfigDedicated)new XmlSerializer(typeof(MyConfigDedicated)).Deserialize(stream);
 			var checkpoint = MyLocalCache.LoadCheckpoint(sessionPath, out _) ?? throw new FileNotFoundException("No checkpoint in " + sessionPath);
 			var sector = MyLocalCache.LoadSector(sessionPath, Vector3I.Zero, true, out _, out _) ?? new MyObjectBuilder_Sector();
 			MySandboxGame.Static ??= new MySandboxGame();
