@@ -266,11 +266,11 @@ namespace Sandbox.Game.Multiplayer
 			if (!list.Contains(factionId)) list.Add(factionId);
 		}
 
-		// Requests from a client are accepted from a leader of the faction only.
+		// Requests from a client are accepted from a leader of the faction only; a call made outside any client's event (no sender) is the server's own.
 		static bool IsLeaderRequest(long factionId)
 		{
 			var context = MyEventContext.Current;
-			if (context.IsLocallyInvoked || MySession.Static.Factions[factionId]?.Members.GetValueOrDefault((long)context.Sender.Value).IsLeader == true) return true;
+			if (context.IsLocallyInvoked || context.Sender.Value == 0 || MySession.Static.Factions[factionId]?.Members.GetValueOrDefault((long)context.Sender.Value).IsLeader == true) return true;
 			MyEventContext.ValidationFailed();
 			return false;
 		}

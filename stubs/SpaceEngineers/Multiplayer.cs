@@ -100,6 +100,7 @@ namespace Sandbox.Engine.Multiplayer
 		{
 			var identity = MySession.Static.Players.TryGetPlayerIdentity(new(playerId))?.IdentityId;
 			worldData.Checkpoint.Gps.Dictionary = worldData.Checkpoint.Gps.Dictionary.Where(p => p.Key == identity).ToDictionary();
+			worldData.Checkpoint.Clients.Clear(); // the client list is wiped from the world handed to a client (ConnectedPlayersPatch)
 		}
 	}
 

@@ -157,7 +157,7 @@ namespace Sandbox.Game.Multiplayer
 			}
 			var players = Sync.Players;
 			var playerId = new MyPlayer.PlayerId(parameters.ClientSteamId, parameters.PlayerSerialId);
-			var identity = players.TryGetPlayerIdentity(playerId);
+			var identity = players.TryGetPlayerIdentity(playerId) ?? players.TryGetIdentity((long)parameters.ClientSteamId);
 			bool newIdentity = identity == null;
 			identity ??= players.RespawnComponent.CreateNewIdentity(parameters.DisplayName, playerId, parameters.CharacterModel, parameters.InitialPlayer);
 			players.CreateNewPlayer(identity, playerId, parameters.DisplayName, parameters.RealPlayer, parameters.InitialPlayer, newIdentity,

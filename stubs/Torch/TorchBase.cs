@@ -83,6 +83,7 @@ namespace Torch
             var done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
             MySandboxGame.Static.Invoke(() =>
             {
+                if (GameState == TorchGameState.Unloaded) return; // the world is gone: work queued after the stop is dropped
                 try { action(); done.SetResult(); }
                 catch (Exception e) { done.SetException(e); }
             }, caller);

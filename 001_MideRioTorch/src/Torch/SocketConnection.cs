@@ -110,7 +110,7 @@ internal class SocketConnection
     public static void SendRPCCall(uint id, params object[] parameters)
     {
         if (RPCCallResolver.ExecutingMethods.Contains(id)) return;
-        SendPacket(PacketOperation.RPC, RPCCallResolver.SerializeRPCCall(id, new JsonArray(parameters.Select(b => JsonSerializer.SerializeToNode(b, b.GetType(), RPCCallResolver.Options)).ToArray())));
+        SendPacket(PacketOperation.RPC, RPCCallResolver.SerializeRPCCall(id, new JsonArray(parameters.Select(b => JsonSerializer.SerializeToNode(b, b?.GetType() ?? typeof(object), RPCCallResolver.Options)).ToArray())));
     }
 
     public static void SendPacket(PacketOperation operation, byte[] payload)

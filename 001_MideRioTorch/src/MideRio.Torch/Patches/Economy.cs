@@ -38,6 +38,7 @@ static class EconomyPatch
 
 
     [HarmonyPatch(typeof(MyStationCellGenerator), nameof(MyStationCellGenerator.GenerateProceduralCell))]
+    [HarmonyPrefix]
     private static bool GenerateStationsPrefix(MyStationCellGenerator __instance, Vector3I cellId, ref MyProceduralCell __result)
     {
         MyProceduralCell procCell = new MyProceduralCell(cellId, __instance.CELL_SIZE);

@@ -28,7 +28,7 @@ public static class MedicalRespawnPatch
         SerializedSector sector;
 
         //Is respawning on a medical bay.
-        if (entity is IMyLifeSupportingBlock)
+        if (entity is IMyLifeSupportingBlock or MyWaypoint)
         {
             //Get medical room id then Obtain respawm point from list
             var index = respawnPoints.FindIndex(b => b.Item1.MedicalRoomId == msg.RespawnEntityId);

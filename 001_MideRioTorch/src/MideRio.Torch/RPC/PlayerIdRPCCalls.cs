@@ -249,7 +249,7 @@ namespace MideRio.Torch.RPC
         [RPCCallee(RPCCalleeCodesPlayerID.RefreshRespawnPointsResponse)]
         public static void OnRefreshRespawnsResponse(long playerId, List<RespawnPointInfo> points, int sourceSector)
         {
-            List<(MySpaceRespawnComponent.MyRespawnPointInfo respawnPoint, int sourceSector)> extraPoints = points.Where(b => b.MedicalRoomId < 1 || sourceSector == Plugin.LocalSector?.SectorId).Select(b => (new MySpaceRespawnComponent.MyRespawnPointInfo
+            List<(MySpaceRespawnComponent.MyRespawnPointInfo respawnPoint, int sourceSector)> extraPoints = points.Where(b => b.MedicalRoomId > 0 || sourceSector == Plugin.LocalSector?.SectorId).Select(b => (new MySpaceRespawnComponent.MyRespawnPointInfo
             {
                 MedicalRoomId = b.MedicalRoomId,
                 MedicalRoomGridId = b.MedicalRoomGridId,

@@ -164,6 +164,7 @@ internal class FactionRPCCalls
 		MyFaction faction = MySession.Static.Factions[factionId];
 		faction.AddStation(new MyStation(station.Id, station.Position.ToVec(), (MyStationTypeEnum)station.Type, faction,
 		                       station.PrefabName, null, (Vector3)station.Up.ToVec(), (Vector3)station.Forward.ToVec(), station.IsDeepSpace));
+		OnStationStoreItemsChanged(factionId, station.Id, station.StoreItems);
 	}
 
 	[ReflectedGetter(Name = "m_stations")]

@@ -45,6 +45,7 @@ internal static class GpsRPCCalls
 			IsContainerGPS = gps.IsContainerGps,
 			EntityId = gps.EntityId ?? 0,
 			Hash = gps.Hash,
+			GPSColor = new VRageMath.Color((VRageMath.Vector3)gps.Color.ToVec()),
 		};
 	}
 }
