@@ -198,7 +198,7 @@ public class SectorController(int port, string connectionKey) : IDisposable
                 Print($"Save requested by {from}");
                 SendRpc(RPCCalleeCodes.Save, [], from, Others(null));
                 break;
-            case 2020 or RPCCalleeCodes.NexusDiscordChatMessage or RPCCalleeCodes.NexusDiscordEmbedMessage or RPCCalleeCodes.RestartRequest:
+            case RPCCalleeCodesPlayerID.IdentityCharacterChanged or RPCCalleeCodes.NexusDiscordChatMessage or RPCCalleeCodes.NexusDiscordEmbedMessage or RPCCalleeCodes.RestartRequest:
                 Print($"RPC {id} from {from} kept: {a.ToJsonString()}");
                 break;
             case 6252:
