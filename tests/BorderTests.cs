@@ -71,6 +71,9 @@ public class BorderTests(SectorFixture fixture)
     {
         ulong vanilla = P + 2, seamless = P + 3;
         Join(vanilla, "Crosser");
+        // As a real sector 2 does for a joining player: its 2002 for the identity comes back, and the identity stays the player's.
+        fixture.Other.SendRpc(NewIdentityCreation, new IdentityPacket((long)vanilla, "Crosser", 0, "Default", null, 0, DateTime.Now, DateTime.Now, [], null, [], 0), false, true);
+        Wait.Until(() => MyGameLog.Sent.Contains($"new identity: Crosser ({vanilla})"), "sector 2's identity");
         Join(seamless, "Seamer");
         Assert.NotEmpty(ModMessages(seamless));
         As(seamless, () => MyModAPIHelper.MyMultiplayer.HandleMessage(2936,
@@ -86,6 +89,8 @@ public class BorderTests(SectorFixture fixture)
         Assert.Equal(Sector2, JoinAddress(vanilla));
         Assert.True(character.Closed);
         Assert.Null(fixture.OnGame(() => Identity(vanilla).Character));
+        Thread.Sleep(1000);
+        Assert.Single(Rpcs(SpawnCharacter), a => a[0]!.GetValue<ulong>() == vanilla);
 
         WaitForRpc(SpawnCharacter, a => a[0]!.GetValue<ulong>() == seamless);
         var transfer = Wait.For(() => ModMessages(seamless).FirstOrDefault(m => m.Type == SeamlessMessageType.Transfer), "the Seamless transfer");
@@ -224,14 +229,16 @@ public class BorderTests(SectorFixture fixture)
         MyMultiplayer.Static.RemoveMember(id, VRage.GameServices.MyChatMemberStateChangeEnum.Disconnected);
     });
 
+    // As a respawn does: the character goes to the player's identity.
     private MyCharacter Spawn(ulong id, Vector3D at, Vector3 velocity) => fixture.OnGame(() =>
     {
+        var identity = MySession.Static.Players.TryGetPlayerBySteamId(id)!.Identity;
         var character = (MyCharacter)MyEntities.CreateFromObjectBuilder(new MyObjectBuilder_Character
             { OwningPlayerIdentityId = (long)id, LinearVelocity = velocity, PositionAndOrientation = At(at) });
-        character.DisplayName = Identity(id).DisplayName;
+        character.DisplayName = identity.DisplayName;
         MyEntities.Add(character);
-        Identity(id).ChangeCharacter(character);
-        Identity(id).SetDead(false);
+        identity.ChangeCharacter(character);
+        identity.SetDead(false);
         return character;
     });
 

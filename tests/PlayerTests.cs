@@ -89,7 +89,10 @@ public class PlayerTests(SectorFixture fixture)
             Players.TryGetIdentity((long)dave) == fake.Identity, Sync.Clients.HasClient(dave))));
         Assert.Equal(0, SentSince(before, dave, R.NewPlayer));
         Leave(carol);
-        fixture.OnGame(() => Players.Multiplayer_ClientRemoved(dave));
+        // Sector 2 reports Dave joined and left: his client goes, and with it his player.
+        fixture.Other.SendRpc(R.UserJoined, (long)dave, "Dave");
+        fixture.Other.SendRpc(R.UserLeft, (long)dave, MyChatMemberStateChangeEnum.Disconnected);
+        Wait.Until(() => fixture.OnGame(() => Players.TryGetPlayerBySteamId(dave) == null), "Dave's player gone");
     }
 
     [Fact]

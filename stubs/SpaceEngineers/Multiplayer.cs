@@ -70,7 +70,6 @@ namespace Sandbox.Engine.Multiplayer
 			if (!m_members.Remove(steamId)) return;
 			m_memberData.Remove(steamId);
 			if (Clients.HasClient(steamId)) Clients.RemoveClient(steamId);
-			MySession.Static?.Players.Multiplayer_ClientRemoved(steamId);
 			ReplicationLayer.OnClientLeft(new EndpointId(steamId));
 			MyGameService.Peer2Peer.CloseSession(steamId);
 			RaiseClientLeft(steamId, reason);

@@ -87,7 +87,12 @@ namespace Sandbox.Game.Multiplayer
 			return m_clients[steamId];
 		}
 
-		public void RemoveClient(ulong steamId) => m_clients.Remove(steamId);
+		// As the game's player collection handles a client's removal: its players go with it.
+		public void RemoveClient(ulong steamId)
+		{
+			if (m_clients.Remove(steamId)) MySession.Static?.Players.Multiplayer_ClientRemoved(steamId);
+		}
+
 		public bool HasClient(ulong steamId) => m_clients.ContainsKey(steamId);
 		public bool TryGetClient(ulong steamId, out MyNetworkClient client) => m_clients.TryGetValue(steamId, out client);
 		public ICollection<MyNetworkClient> GetClients() => m_clients.Values;
@@ -135,7 +140,7 @@ namespace Sandbox.Game.Multiplayer
 		[MethodImpl(NoInlining)]
 		public void AfterCreateIdentity(MyIdentity identity, bool addToNpcs = false, bool sendToClients = true)
 		{
-			m_allIdentities[identity.IdentityId] = identity;
+			m_allIdentities.TryAdd(identity.IdentityId, identity); // an identity the game has is kept, never replaced
 			if (addToNpcs) m_npcIdentities.Add(identity.IdentityId);
 			if (sendToClients) MyGameLog.Write($"new identity: {identity.DisplayName} ({identity.IdentityId})");
 		}
