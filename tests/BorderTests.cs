@@ -72,7 +72,7 @@ public class BorderTests(SectorFixture fixture)
         ulong vanilla = P + 2, seamless = P + 3;
         Join(vanilla, "Crosser");
         // As a real sector 2 does for a joining player: its 2002 for the identity comes back, and the identity stays the player's.
-        fixture.Other.SendRpc(NewIdentityCreation, new IdentityPacket((long)vanilla, "Crosser", 0, "Default", null, 0, DateTime.Now, DateTime.Now, [], null, [], 0), false, true);
+        fixture.Other.SendRpc(NewIdentityCreation, PlayerTests.Identity((long)vanilla, "Crosser"), false, true);
         Wait.Until(() => MyGameLog.Sent.Contains($"new identity: Crosser ({vanilla})"), "sector 2's identity");
         Join(seamless, "Seamer");
         Assert.NotEmpty(ModMessages(seamless));

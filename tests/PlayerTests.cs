@@ -61,7 +61,7 @@ public class PlayerTests(SectorFixture fixture)
         MyMultiplayer.Static.OnDisconnectedClient(ref msg, steamId);
     });
 
-    static IdentityPacket Identity(long id, string name) =>
+    internal static IdentityPacket Identity(long id, string name) =>
         new(id, name, 0, "Default", null, 0, DateTime.Now, DateTime.Now, [], null, [], 0);
 
     // A client's event: run as the game runs it for the sender.

@@ -69,7 +69,7 @@ namespace Sandbox.Engine.Multiplayer
 		{
 			if (!m_members.Remove(steamId)) return;
 			m_memberData.Remove(steamId);
-			if (Clients.HasClient(steamId)) Clients.RemoveClient(steamId);
+			Clients.RemoveClient(steamId);
 			ReplicationLayer.OnClientLeft(new EndpointId(steamId));
 			MyGameService.Peer2Peer.CloseSession(steamId);
 			RaiseClientLeft(steamId, reason);
