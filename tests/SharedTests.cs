@@ -59,6 +59,11 @@ public class SharedTests
 
         var copy = data.ToArray();
         int copyLength = length;
+        var tampered = data.ToArray();
+        int tamperedLength = length;
+        tampered[0] ^= 1;
+        new AesLayer(key).ProcessInboundPacket(ref endPoint, ref tampered, ref tamperedLength);
+        Assert.Equal(0, tamperedLength);
         new AesLayer(key).ProcessInboundPacket(ref endPoint, ref data, ref length);
         Assert.Equal(plain, data.Take(length));
 
@@ -66,6 +71,19 @@ public class SharedTests
         otherKey[0] = 1;
         new AesLayer(otherKey).ProcessInboundPacket(ref endPoint, ref copy, ref copyLength);
         Assert.NotEqual(plain, copy.Take(copyLength));
+    }
+
+    [Fact]
+    public void ASavedEntityRecordCrossesProtobufAndJson()
+    {
+        var entity = new SavedEntityInfo { Position = new(1, 2, 3), Name = "Rover", Type = "MyObjectBuilder_CubeGrid" };
+        var stream = new MemoryStream();
+        ProtoBuf.Serializer.Serialize(stream, entity);
+        stream.Position = 0;
+        var fromProtobuf = ProtoBuf.Serializer.Deserialize<SavedEntityInfo>(stream);
+        var fromJson = JsonSerializer.Deserialize<SavedEntityInfo>(JsonSerializer.Serialize(entity))!;
+        foreach (var back in new[] { fromProtobuf, fromJson })
+            Assert.Equal(("Rover", 3.0), (back.Name, back.PositionVec.Z));
     }
 
     [Fact]

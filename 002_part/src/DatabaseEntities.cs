@@ -16,7 +16,7 @@ public class SavedEntityInfo
     [NotMapped]
     public SerializedVector3D PositionVec
     {
-        get => new()
+        get => Position is null ? null! : new()
         {
             X = Position.X,
             Y = Position.Y,
@@ -26,8 +26,8 @@ public class SavedEntityInfo
     }
 
     [Column(TypeName = "geometry (pointz)")]
-    [JsonIgnore]
-    public required Point Position { get; set; }
+    [JsonIgnore, ProtoIgnore]
+    public Point Position { get; set; } = null!;
     public string Name { get; set; } = null!;
     public string Type { get; set; } = null!;
     public long Owner { get; set; }

@@ -1,8 +1,10 @@
 using System.Security.Cryptography;
 using System.Text;
+using ProtoBuf;
 
 namespace MideRio.DatabaseEntities;
 
+[ProtoContract(ImplicitFields = ImplicitFields.AllPublic)]
 public class SerializedVector3D
 {
     public double X { get; set; }

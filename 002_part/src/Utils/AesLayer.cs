@@ -4,26 +4,23 @@ using LiteNetLib.Layers;
 
 namespace MideRio.Utils;
 
-// Encrypts each packet with AES (CBC, a fresh IV in front of the cipher text) and the key it is given.
-public class AesLayer(byte[] key) : PacketLayerBase(32)
+// Encrypts and authenticates each packet with AES-GCM (a fresh nonce and the tag in front of the cipher text) and the key it is given.
+public class AesLayer(byte[] key) : PacketLayerBase(NonceSize + TagSize)
 {
-    private readonly Aes _aes = CreateAes(key);
-
-    private static Aes CreateAes(byte[] key)
-    {
-        var aes = Aes.Create();
-        aes.Key = key;
-        return aes;
-    }
+    private const int NonceSize = 12, TagSize = 16;
+    private readonly AesGcm _aes = new(key, TagSize);
 
     public override void ProcessInboundPacket(ref IPEndPoint endPoint, ref byte[] data, ref int length)
     {
         try
         {
+            var cipher = data.AsSpan(NonceSize + TagSize, length - NonceSize - TagSize);
+            var plain = new byte[cipher.Length];
             lock (_aes)
             {
-                data = _aes.DecryptCbc(data.AsSpan(16, length - 16), data.AsSpan(0, 16));
+                _aes.Decrypt(data.AsSpan(0, NonceSize), cipher, data.AsSpan(NonceSize, TagSize), plain);
             }
+            data = plain;
             length = data.Length;
         }
         catch (Exception e) when (e is CryptographicException or ArgumentException)
@@ -34,13 +31,13 @@ public class AesLayer(byte[] key) : PacketLayerBase(32)
 
     public override void ProcessOutBoundPacket(ref IPEndPoint endPoint, ref byte[] data, ref int offset, ref int length)
     {
-        var iv = RandomNumberGenerator.GetBytes(16);
-        byte[] cipher;
+        var packet = new byte[NonceSize + TagSize + length];
+        RandomNumberGenerator.Fill(packet.AsSpan(0, NonceSize));
         lock (_aes)
         {
-            cipher = _aes.EncryptCbc(data.AsSpan(offset, length), iv);
+            _aes.Encrypt(packet.AsSpan(0, NonceSize), data.AsSpan(offset, length), packet.AsSpan(NonceSize + TagSize), packet.AsSpan(NonceSize, TagSize));
         }
-        data = [..iv, ..cipher];
+        data = packet;
         offset = 0;
         length = data.Length;
     }
