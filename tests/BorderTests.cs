@@ -120,6 +120,17 @@ public class BorderTests(SectorFixture fixture)
         });
         Wait.Until(() => SpawnGrids().Any(g => g.Grids.Any(b => Grid(b).DisplayName == "Jumper")), "the jumped grid");
         Leave(P + 4);
+
+        // While this sector doesn't know its own sector, no grid leaves.
+        Join(P + 9, "Staying");
+        var local = Plugin.LocalSector;
+        fixture.OnGame(() => Plugin.LocalSector = null);
+        var staying = AddGrid("Stayer", new(60000, 9000, 0), default, P + 9);
+        Thread.Sleep(700);
+        Assert.False(staying.Closed);
+        fixture.OnGame(() => { staying.Close(); Plugin.LocalSector = local; });
+        Assert.DoesNotContain(ModCommunication.Sent, m => m.Target == P + 9);
+        Leave(P + 9);
     }
 
     [Fact]
@@ -127,18 +138,19 @@ public class BorderTests(SectorFixture fixture)
     {
         ulong pilot = P + 5;
         Join(pilot, "Arriving");
-        var ob = new MyObjectBuilder_CubeGrid { DisplayName = "Arrival", PositionAndOrientation = At(new(60000, 0, 0)), CubeBlocks =
+        MyCubeGrid Arrive(string name, MyObjectBuilder_Cockpit cockpit, params MyObjectBuilder_CubeBlock[] blocks)
         {
-            new MyObjectBuilder_Cockpit { Pilot = new() { DisplayName = "Arriving", OwningPlayerIdentityId = (long)pilot } },
-            new MyObjectBuilder_LandingGear { IsLocked = true, LockMode = LandingGearMode.Locked, AttachedEntityId = 1 },
-        } };
-        fixture.Other.Send(PacketOperation.GridTransfer, JsonSerializer.SerializeToUtf8Bytes(new GridPacket
-        {
-            Grids = [MyAPIGateway.Utilities.SerializeToBinary(ob)], ContainingPlayers = [(long)pilot], SourceSectorId = 2, TargetSectorId = 1,
-            Velocity = new() { Z = 5 }, Position = new() { X = -20000, Y = -5000 },
-        }));
+            var ob = new MyObjectBuilder_CubeGrid { DisplayName = name, PositionAndOrientation = At(new(60000, 0, 0)), CubeBlocks = [cockpit, ..blocks] };
+            fixture.Other.Send(PacketOperation.GridTransfer, JsonSerializer.SerializeToUtf8Bytes(new GridPacket
+            {
+                Grids = [MyAPIGateway.Utilities.SerializeToBinary(ob)], ContainingPlayers = [cockpit.Pilot!.OwningPlayerIdentityId!.Value], SourceSectorId = 2,
+                TargetSectorId = 1, Velocity = new() { Z = 5 }, Position = new() { X = -20000, Y = -5000 },
+            }));
+            return Wait.For(() => fixture.OnGame(() => MyEntities.GetEntities().OfType<MyCubeGrid>().FirstOrDefault(g => g.DisplayName == name)), $"the arrived grid {name}");
+        }
 
-        var grid = Wait.For(() => fixture.OnGame(() => MyEntities.GetEntities().OfType<MyCubeGrid>().FirstOrDefault(g => g.DisplayName == "Arrival")), "the arrived grid");
+        var grid = Arrive("Arrival", new MyObjectBuilder_Cockpit { Pilot = new() { DisplayName = "Arriving", OwningPlayerIdentityId = (long)pilot } },
+            new MyObjectBuilder_LandingGear { IsLocked = true, LockMode = LandingGearMode.Locked, AttachedEntityId = 1 });
         fixture.OnGame(() =>
         {
             Assert.InRange(Vector3D.Distance(grid.PositionComp.GetPosition(), new(-20000, -5000, 0)), 0, 1000);
@@ -152,6 +164,10 @@ public class BorderTests(SectorFixture fixture)
             grid.Close();
         });
         Leave(pilot);
+
+        // A pilot this sector has no identity for doesn't stop the grid.
+        var stranger = Arrive("Stranger", new MyObjectBuilder_Cockpit { Pilot = new() { DisplayName = "Nobody", OwningPlayerIdentityId = 7209 } });
+        fixture.OnGame(stranger.Close);
     }
 
     [Fact]

@@ -148,6 +148,9 @@ public class PlayerTests(SectorFixture fixture)
         fixture.Other.SendRpc(R.AdminSettings, m2, AdminSettingsEnum.ShowPlayers);
         fixture.Other.SendRpc(R.UserToolsChange, true, (long)m2);
         Wait.Until(() => fixture.OnGame(() => MySession.Static.m_creativeTools.Contains(m2)), "Erin's creative tools");
+        var stranger = NewId(); // no identity on this sector
+        fixture.Other.SendRpc(R.UserToolsChange, false, (long)stranger);
+        Wait.Until(() => MyGameLog.Sent.Contains($"creative tools of {stranger}: False"), "the stranger's creative tools");
         fixture.OnGame(() => Assert.Equal((true, true, MyPromoteLevel.SpaceMaster, AdminSettingsEnum.ShowPlayers),
             (MyMultiplayer.Static.m_kickedClients.Contains(k2), MySandboxGame.ConfigDedicated.Banned.Contains(b2),
                 MySession.Static.GetUserPromoteLevel(m2), MySession.Static.RemoteAdminSettings[m2])));
@@ -180,6 +183,12 @@ public class PlayerTests(SectorFixture fixture)
         Wait.Until(() => fixture.OnGame(() => !Plugin.PseudoConnectedPlayers.ContainsKey((long)gina) && !Sync.Clients.HasClient(gina)), "Gina gone");
         Assert.Contains(MyGameLog.Sent, l => l.StartsWith($"control MyControlDisconnectedMsg to {frank}") && l.Contains(gina.ToString()));
         Assert.Equal(0, SentSince(before, gina, R.UserJoined, R.UserLeft));
+
+        var stranger = NewId(); // no identity on this sector
+        fixture.Other.SendRpc(R.UserJoined, (long)stranger, "Stranger");
+        Wait.Until(() => fixture.OnGame(() => Sync.Clients.HasClient(stranger)), "the stranger connected");
+        fixture.Other.SendRpc(R.UserLeft, (long)stranger, MyChatMemberStateChangeEnum.Left);
+        Wait.Until(() => fixture.OnGame(() => !Sync.Clients.HasClient(stranger)), "the stranger gone");
 
         Leave(frank);
         Assert.Equal($"[{frank},{(int)MyChatMemberStateChangeEnum.Disconnected},\"A\"]", Got(R.UserLeft, frank).ToJsonString());

@@ -13,6 +13,7 @@ using Sandbox.Game.GameSystems.BankingAndCurrency;
 using Sandbox.Game.World;
 using Torch.Commands;
 using Torch.Managers.PatchManager;
+using VRage.Game;
 using VRageMath;
 using Xunit;
 
@@ -103,8 +104,9 @@ public class StartTests(SectorFixture fixture)
         fixture.OnGame(() =>
         {
             Assert.Equal("Alice", MySession.Static.Players.TryGetIdentity((long)SectorFixture.Alice)!.DisplayName);
-            Assert.Equal("SPC", MySession.Static.Factions[1001].Tag);
+            Assert.Equal(("SPC", (WorkshopId?)null), (MySession.Static.Factions[1001].Tag, MySession.Static.Factions[1001].FactionIconWorkshopId));
             Assert.Equal(10000, MyBankingSystem.Static.m_accounts[(long)SectorFixture.Alice].Balance);
+            Assert.NotNull(MySession.Static.Toolbars.TryGetPlayerToolbar(new(SectorFixture.Bob))!.m_items[2]);
                         Assert.InRange(MySession.Static.ElapsedGameTime, DateTime.Now - fixture.ControllerStartupTime - TimeSpan.FromMinutes(1), DateTime.Now - fixture.ControllerStartupTime + TimeSpan.FromMinutes(1));
         });
     }

@@ -174,6 +174,26 @@ public class SyncTests(SectorFixture fixture)
             theirs, new Gps { Name = "Moved", Position = new() { Y = 1 }, Color = new() { Y = 1 } }, hash);
         FromOther(() => Theirs() == null, 3002, theirs, fixture.OnGame(() => Theirs()!.Hash));
         NotSentBack("535000");
+
+        // A temporary GPS: the game discards it at a session time, the other sectors get the wall-clock time.
+        const long timed = 5300002, theirsTimed = 5350002;
+        var session = TimeSpan.FromHours(5);
+        fixture.OnGame(() => MySession.Static.ElapsedGameTime += session);
+        try
+        {
+            AsClient((ulong)timed, () =>
+            {
+                var gps = new MyGps { Name = "Timed", DiscardAt = MySession.Static.ElapsedPlayTime + TimeSpan.FromMinutes(10) };
+                gpss.SendAddGpsRequest(timed, ref gps);
+            });
+            Assert.InRange(Arg<Gps>(3001, timed, 1).DiscardTime!.Value - DateTime.Now, TimeSpan.FromMinutes(9), TimeSpan.FromMinutes(10));
+            FromOther(() => gpss.m_playerGpss.GetValueOrDefault(theirsTimed)?.Values.Single().DiscardAt - MySession.Static.ElapsedPlayTime is { TotalMinutes: > 9 and <= 10 },
+                3001, theirsTimed, new Gps { Name = "Theirs Timed", DiscardTime = DateTime.Now.AddMinutes(10) });
+        }
+        finally
+        {
+            fixture.OnGame(() => MySession.Static.ElapsedGameTime -= session);
+        }
     }
 
     [Fact]

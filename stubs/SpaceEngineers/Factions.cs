@@ -82,6 +82,7 @@ namespace Sandbox.Game.World
 		public bool AutoAcceptMember, AutoAcceptPeace, AcceptHumans = true, EnableFriendlyFire = true;
 		public Vector3 CustomColor, IconColor;
 		public SerializableDefinitionId? FactionIconGroupId;
+		public WorkshopId? FactionIconWorkshopId;
 		public int Score;
 		public float ObjectivePercentageCompleted;
 		public readonly Dictionary<long, MyFactionMember> Members = new(), JoinRequests = new();

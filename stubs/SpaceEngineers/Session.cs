@@ -28,6 +28,7 @@ namespace Sandbox.Game.World
 		public string CurrentPath, Name;
 		public MyObjectBuilder_SessionSettings Settings;
 		public TimeSpan ElapsedGameTime;
+		public TimeSpan ElapsedPlayTime => ElapsedGameTime;
 		public long m_updateCount;
 		public readonly MyPlayerCollection Players = new();
 		public readonly MyFactionCollection Factions = new();

@@ -43,7 +43,7 @@ internal class FactionProcessor : IProcessor
                 CustomColor = new SerializableVector3(faction.CustomColor.X, faction.CustomColor.Y, faction.CustomColor.Z),
                 IconColor = new SerializableVector3(faction.IconColor.X, faction.IconColor.Y, faction.IconColor.Z),
                 FactionIcon = faction.Icon,
-                FactionIconWorkshopId = faction.FactionId == 0 ? null : new WorkshopId() { Id = faction.WorkshopId, ServiceName = faction.WorkshopName },
+                FactionIconWorkshopId = faction.WorkshopId == 0 ? null : new WorkshopId() { Id = faction.WorkshopId, ServiceName = faction.WorkshopName },
                 TransferedPCUDelta = 0,
                 Score = 0,
                 ObjectivePercentageCompleted = 0

@@ -62,6 +62,7 @@ internal class SocketConnection
             if (!Ready &&  networkPacket.Operation != PacketOperation.InitialSync)
             {
                 PendingPackets.Enqueue((networkPacket, true));
+                reader.Recycle();
                 return;
             }
             PacketProcessing.CallPacketProcessor(peer, networkPacket);

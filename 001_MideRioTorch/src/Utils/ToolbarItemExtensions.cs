@@ -26,6 +26,19 @@ public static class ToolbarItemExtensions
         return slot;
     }
 
+    // The slots by their index, an empty slot (None) where the toolbar has none.
+    public static List<Slot> ToSlots(this IEnumerable<MyObjectBuilder_Toolbar.Slot> slots)
+    {
+        var result = new List<Slot>();
+        foreach (var slot in slots.OrderBy(b => b.Index))
+        {
+            while (result.Count < slot.Index)
+                result.Add(new Slot());
+            result.Add(slot.Data.ToSlot());
+        }
+        return result;
+    }
+
     public static MyObjectBuilder_ToolbarItem ToOb(this Slot slot)
     {
         return slot.Type switch

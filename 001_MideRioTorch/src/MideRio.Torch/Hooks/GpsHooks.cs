@@ -6,6 +6,7 @@ using System.Reflection.Emit;
 using HarmonyLib;
 using Sandbox.Game.Multiplayer;
 using Sandbox.Game.Screens.Helpers;
+using Sandbox.Game.World;
 using MideRio.DatabaseEntities;
 using MideRio.PacketHandlers;
 using MideRio.Torch.Utils;
@@ -66,7 +67,7 @@ class GpsHooks
             EntityId = gps.EntityId == 0 ? null : gps.EntityId,
             Hash = gps.Hash,
             Color = VrageTypeConvert.ToSerializedVector(gps.GPSColor.ToVector3()),
-            DiscardTime = gps.DiscardAt is null ? null : DateTime.Now + gps.DiscardAt.Value,
+            DiscardTime = gps.DiscardAt is null ? null : DateTime.Now + (gps.DiscardAt.Value - MySession.Static.ElapsedPlayTime),
             IsObjective = gps.IsObjective,
             IsContainerGps = gps.IsContainerGPS
         };

@@ -38,7 +38,7 @@ static class ToolbarHooks
     {
         DatabaseEntities.Toolbar toolbar = new DatabaseEntities.Toolbar
         {
-            Slots = MySession.Static.Scenario.DefaultToolbar.Slots.OrderBy(b => b.Index).Select(b => b.Data.ToSlot()).ToList()
+            Slots = MySession.Static.Scenario.DefaultToolbar.Slots.ToSlots()
         };
         SocketConnection.SendRPCCall(4003u, (long)MyEventContext.Current.Sender.Value, toolbar);
     }

@@ -167,8 +167,8 @@ namespace MideRio.Torch.RPC
                 return;
 
             MyIdentity identity = MySession.Static.Players.TryGetIdentity(id);
-            Log.Info($"User {identity.DisplayName} ({identity.IdentityId}) left");
-            identity.LastLogoutTime = DateTime.Now;
+            Log.Info($"User {identity?.DisplayName} ({id}) left");
+            identity?.LastLogoutTime = DateTime.Now;
 
             if (Plugin.PseudoConnectedPlayers.Remove(id))
                 Log.Trace("Removing {0} from fake players", id);
@@ -190,7 +190,7 @@ namespace MideRio.Torch.RPC
         public static void OnCreativeToolsChanged(bool value, long id)
         {
             MyIdentity identity = MySession.Static.Players.TryGetIdentity(id);
-            Log.Info($"User {identity.DisplayName} {(value ? "Enabled" : "Disabled")} creative tools");
+            Log.Info($"User {identity?.DisplayName} {(value ? "Enabled" : "Disabled")} creative tools");
             using (MyEventContext.Set(new EndpointId((ulong)id)))
             {
                 OnCreativeToolsEnabled(value);

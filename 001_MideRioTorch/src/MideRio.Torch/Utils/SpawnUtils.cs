@@ -57,6 +57,7 @@ namespace MideRio.Torch.Utils
         public static Vector3D? FindFreePlace(IEnumerable<MyObjectBuilder_CubeGrid> cubeGrids, Vector3D pos)
         {
             var sphere = cubeGrids.Select(b => b.CalculateBoundingSphere()).Aggregate((a, b) => a.Include(b));
+            sphere.Center = pos;
             if (!MyGravityProviderSystem.IsPositionInNaturalGravity(pos, sphere.Radius))
                 return FreePlace(sphere, pos);
             return FreePlaceGravity(sphere, pos);
@@ -190,7 +191,7 @@ namespace MideRio.Torch.Utils
                 var steamIdsToKill = new List<ulong>();
 
                 // Kill any existing pilots
-                foreach (var identity in cubeGrids.SelectMany(b => b.CubeBlocks.OfType<MyObjectBuilder_Cockpit>()).Where(b => b.Pilot is not null).Select(b => Sync.Players.TryGetIdentity(b.Pilot.OwningPlayerIdentityId.Value)))
+                foreach (var identity in cubeGrids.SelectMany(b => b.CubeBlocks.OfType<MyObjectBuilder_Cockpit>()).Where(b => b.Pilot is not null).Select(b => Sync.Players.TryGetIdentity(b.Pilot.OwningPlayerIdentityId.Value)).OfType<MyIdentity>())
                 {
                     KillPlayer(identity);
                     steamIdsToKill.Add((ulong)identity.IdentityId);
@@ -292,7 +293,7 @@ namespace MideRio.Torch.Utils
                 character.Close();
             }
 
-            foreach (MyCharacter character in MyEntities.GetEntities().OfType<MyCharacter>().Where(x => x.GetIdentity() == identity))
+            foreach (MyCharacter character in MyEntities.GetEntities().OfType<MyCharacter>().Where(x => x.GetIdentity() == identity && x != ignoreCharacter))
             {
                 Remove(character);
             }
@@ -326,16 +327,17 @@ namespace MideRio.Torch.Utils
         {
             var task = new TaskCompletionSource<ICollection<MyCubeGrid>>();
             List<MyCubeGrid> collection = new List<MyCubeGrid>(entities.Count);
+            int completed = 0;
+            if (entities.Count == 0)
+                task.SetResult(collection);
             foreach (var obj2 in entities)
             {
                 MyEntities.CreateAsync(obj2, false, e =>
                 {
                     if (e is MyCubeGrid grid)
-                    {
                         collection.Add(grid);
-                        if (collection.Count == entities.Count)
-                            task.SetResult(collection);
-                    }
+                    if (++completed == entities.Count)
+                        task.SetResult(collection);
                 });
             }
 

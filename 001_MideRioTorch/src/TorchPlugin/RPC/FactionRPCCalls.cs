@@ -40,14 +40,14 @@ internal class FactionRPCCalls
 		Add(MySession.Static.Factions,
 			new MyFaction(msg.FactionId, msg.FactionTag, msg.FactionName, msg.FactionDescription,
 			              msg.FactionPrivateInfo, msg.FounderId, msg.Type, (Vector3)new Color(msg.FactionColor),
-			              (Vector3)new Color(msg.FactionIconColor), icon, null,
+			              (Vector3)new Color(msg.FactionIconColor), icon, msg.FactionIconGroupId?.ToId(),
 			              msg.FactionScore));
 		AfterFactionCreated.Invoke(msg.FounderId, msg.FactionId);
 		MySession.Static.Factions.AddPlayerToFaction(msg.FounderId, msg.FactionId);
 		MyFactionCollection.FactionCreationFinished(
 			msg.FactionId, msg.FounderId, msg.FactionTag, msg.FactionName,
 			msg.FactionDescription, msg.FactionPrivateInfo, msg.CreateFromDefinition,
-			msg.Type, null, 0, (Vector3)new Color(msg.FactionColor),
+			msg.Type, msg.FactionIconGroupId?.ToId(), msg.FactionIconId, (Vector3)new Color(msg.FactionColor),
 			(Vector3)new Color(msg.FactionIconColor), msg.FactionScore);
 	}
 

@@ -39,7 +39,7 @@ internal static class GpsRPCCalls
 			Coords = gps.Position.ToVec(),
 			AlwaysVisible = gps.AlwaysVisible,
 			ShowOnHud = gps.ShowOnHud,
-			DiscardAt = gps.DiscardTime - DateTime.Now,
+			DiscardAt = gps.DiscardTime - DateTime.Now + MySession.Static.ElapsedPlayTime,
 			ContractId = gps.ContractId ?? 0,
 			IsObjective = gps.IsObjective,
 			IsContainerGPS = gps.IsContainerGps,

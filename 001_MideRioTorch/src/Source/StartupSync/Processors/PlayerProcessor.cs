@@ -157,7 +157,7 @@ internal class PlayerProcessor : IProcessor
                     CreativeTools = checkpoint.CreativeTools?.Contains((ulong)x.IdentityId) ?? false,
                     Toolbar = new DatabaseEntities.Toolbar
                     {
-                        Slots = checkpoint.AllPlayersData.Dictionary.TryGetValue(new MyObjectBuilder_Checkpoint.PlayerId((ulong)x.IdentityId), out var playerData) ? playerData.Toolbar.Slots.Select(b => b.Data.ToSlot()).ToList() : new List<DatabaseEntities.Slot>()
+                        Slots = checkpoint.AllPlayersData.Dictionary.TryGetValue(new MyObjectBuilder_Checkpoint.PlayerId((ulong)x.IdentityId), out var playerData) ? playerData.Toolbar.Slots.ToSlots() : new List<DatabaseEntities.Slot>()
                     },
                     CharacterEntityId = x.CharacterEntityId != default ? x.CharacterEntityId : null
                 };

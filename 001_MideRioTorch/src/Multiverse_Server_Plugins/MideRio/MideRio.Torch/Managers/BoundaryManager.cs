@@ -59,11 +59,17 @@ public class BoundaryManager : Manager
                catch (TaskCanceledException _)
                {
                }
+               catch (Exception e)
+               {
+                    Plugin.Log.Error(e);
+               }
           }
      }
 
      private void IterateGrids()
      {
+          if (Plugin.LocalSector is null)
+               return;
           foreach (MyGroups<MyCubeGrid, MyGridPhysicalGroupData>.Group group in MyCubeGridGroups.Static.Physical.Groups)
           {
                var targetGrid = group.Nodes.MaxBy(b => b.NodeData.BlocksCount);
@@ -171,7 +177,7 @@ public class BoundaryManager : Manager
           
           foreach (ulong pilotId in grids.SelectMany(b => b.GetFatBlocks<MyCockpit>())
                         .Where(b => b.Pilot is not null)
-                        .Select(b => b.Pilot!.ControlSteamId))
+                        .Select(b => b.Pilot!.ControlSteamId).Where(b => b != 0))
           {
                Transfer(pilotId, sector.SectorId);
 
