@@ -30,7 +30,7 @@ using static MideRio.RPC.RPCCalleeCodesPlayerID;
 
 namespace MideRio.Tests;
 
-// Jobs 11 and 12: borders, transfers and cross-sector respawn. Sector 2 spans x 50000..150000 (y = z = 0).
+// Borders, transfers and cross-sector respawn. Sector 2 spans x 50000..150000 (y = z = 0).
 [Collection("sector")]
 public class BorderTests(SectorFixture fixture)
 {

@@ -20,7 +20,7 @@ using R = MideRio.RPC.RPCCalleeCodesPlayerID;
 
 namespace MideRio.Tests;
 
-// Job 8: players and identities across sectors.
+// Players and identities across sectors.
 [Collection("sector")]
 public class PlayerTests(SectorFixture fixture)
 {

@@ -19,7 +19,7 @@ using Xunit;
 
 namespace MideRio.Tests;
 
-// Jobs 1-4 and 14: plugin start, sectors, startup sync, sector status, controller commands.
+// Plugin start, sectors, startup sync, sector status, controller commands.
 [Collection("sector")]
 public class StartTests(SectorFixture fixture)
 {

@@ -24,7 +24,7 @@ using Xunit;
 
 namespace MideRio.Tests;
 
-// Jobs 5, 6, 7, 9, 10: a game call on sector 1 reaches sector 2 as an RPC; sector 2's RPC changes sector 1's game and is not sent back.
+// A game call on sector 1 reaches sector 2 as an RPC; sector 2's RPC changes sector 1's game and is not sent back.
 // Each test uses its own ids (51..., 52..., ...; 5x5... for what sector 2 sends) so as not to touch the sample world.
 [Collection("sector")]
 public class SyncTests(SectorFixture fixture)

@@ -47,7 +47,7 @@ public class NexusAPI
     [MethodImpl(MethodImplOptions.NoInlining)] public void SendMessageToAllServers(byte[] message) { }
 }
 
-// Jobs 13 and 15-18: saves and restarts, the Nexus API, planets, world rules, client communication.
+// Saves and restarts, the Nexus API, planets, world rules, client communication.
 [Collection("sector")]
 public class WorldTests(SectorFixture fixture)
 {
