@@ -24,10 +24,10 @@ public static class SectorTree
 
     internal static double ShittyDistanceSquared(SerializedVector3D value1, Vector3D value2)
     {
-        double num1 = (double)value1.X - value2.X;
-        double num2 = (double)value1.Y - value2.Y;
-        double num3 = (double)value1.Z - value2.Z;
-        return num1 * num1 + num2 * num2 + num3 * num3;
+        double x = value1.X - value2.X;
+        double y = value1.Y - value2.Y;
+        double z = value1.Z - value2.Z;
+        return x * x + y * y + z * z;
     }
 
     internal static double ShittyDistance(SerializedVector3D value1, Vector3D value2)
@@ -59,24 +59,24 @@ public static class SectorTree
             using var enumerator = new List<SerializedSector>(source).GetEnumerator();
             while (enumerator.MoveNext())
             {
-                SerializedSector sector1 = enumerator.Current;
-                if (sector.SectorRadius < sector1.SectorRadius
-                    && SerializedVector3D.DistanceSquared(sector.SectorCenter, sector1.SectorCenter) <=
-                    sector1.SectorRadius *
-                    sector1.SectorRadius)
+                SerializedSector child = enumerator.Current;
+                if (sector.SectorRadius < child.SectorRadius
+                    && SerializedVector3D.DistanceSquared(sector.SectorCenter, child.SectorCenter) <=
+                    child.SectorRadius *
+                    child.SectorRadius)
                 {
-                    InsertSector(sector, sector1);
+                    InsertSector(sector, child);
                     return;
                 }
 
-                if (sector.SectorRadius >= sector1.SectorRadius &&
-                    SerializedVector3D.DistanceSquared(sector.SectorCenter, sector1.SectorCenter) <=
+                if (sector.SectorRadius >= child.SectorRadius &&
+                    SerializedVector3D.DistanceSquared(sector.SectorCenter, child.SectorCenter) <=
                     sector.SectorRadius
                     * sector.SectorRadius)
                 {
-                    sector1.Parent = sector;
-                    (sector.Children ??= []).Add(sector1);
-                    root.Children.Remove(sector1);
+                    child.Parent = sector;
+                    (sector.Children ??= []).Add(child);
+                    root.Children.Remove(child);
                 }
             }
 
@@ -108,8 +108,7 @@ public static class SectorTree
 
     private static SerializedSector GetSector(Vector3D point, SerializedSector root)
     {
-        var serializedSector = root;
-        foreach (var sector in serializedSector.Children ??= [])
+        foreach (var sector in root.Children ??= [])
         {
             if (!(ShittyDistanceSquared(sector.SectorCenter, point) <=
                   (double)sector.SectorRadius * sector.SectorRadius))
@@ -155,29 +154,29 @@ public static class SectorTree
     internal static double GetDistanceToNearestSector(Vector3D position, SerializedSector root,
         out SerializedSector? sector)
     {
-        double num1;
+        double distance;
         if (root.Parent != null)
         {
-            num1 = root.SectorRadius - ShittyDistance(root.SectorCenter, position);
+            distance = root.SectorRadius - ShittyDistance(root.SectorCenter, position);
             sector = root.Parent;
         }
         else
         {
-            num1 = double.MaxValue;
+            distance = double.MaxValue;
             sector = null;
         }
 
         if (root.Children == null)
-            return num1;
+            return distance;
         foreach (SerializedSector child in root.Children)
         {
-            double num2 = ShittyDistance(child.SectorCenter, position) - child.SectorRadius;
-            if (num2 >= num1)
+            double childDistance = ShittyDistance(child.SectorCenter, position) - child.SectorRadius;
+            if (childDistance >= distance)
                 continue;
-            num1 = num2;
+            distance = childDistance;
             sector = child;
         }
 
-        return num1;
+        return distance;
     }
 }

@@ -27,7 +27,7 @@ internal class SocketConnection
     public static void Connect()
     {
         client.Start();
-        client.Connect(Plugin.Config.Host, (int)Plugin.Config.Port, Plugin.Config.EncryptionKey);
+        client.Connect(Plugin.Config.Host, Plugin.Config.Port, Plugin.Config.EncryptionKey);
         _running = true;
         _ = Task.Run(async () =>
         {

@@ -7,6 +7,7 @@ using Sandbox;
 using Sandbox.Game.Multiplayer;
 using Sandbox.Game.World;
 using MideRio.PacketHandlers;
+using MideRio.RPC;
 using MideRio.Torch.Utils;
 using VRage.Game;
 using VRageMath;
@@ -91,46 +92,46 @@ public static class NexusApi
 
     public static void SendChatMessageToDiscord(ulong channelId, string author, string message)
     {
-        SocketConnection.SendRPCCall(5006u, channelId, author, message);
+        SocketConnection.SendRPCCall(RPCCalleeCodes.NexusDiscordChatMessage, channelId, author, message);
     }
 
     public static void SendEmbedMessageToDiscord(ulong channelId, string embedTitle, string embedMsg, string embedFooter, string embedColor = null)
     {
-        SocketConnection.SendRPCCall(5010u, channelId, embedTitle, embedMsg, embedFooter, embedColor);
+        SocketConnection.SendRPCCall(RPCCalleeCodes.NexusDiscordEmbedMessage, channelId, embedTitle, embedMsg, embedFooter, embedColor);
     }
 
     public static void SendMessageToServer(object instance, int serverId, Byte[] message)
     {
-        FieldInfo field1 = AccessTools.Field(instance.GetType(), "CrossServerModID");
+        FieldInfo modIdField = AccessTools.Field(instance.GetType(), "CrossServerModID");
 
-        if (field1 == null)
+        if (modIdField == null)
         {
             Plugin.Log.Error($"Could not find the CrossServerModID field for class {instance.GetType().FullName}");
             return;
         }
 
-        ushort senderModID = (ushort)field1.GetValue(instance);
+        ushort senderModID = (ushort)modIdField.GetValue(instance);
         
         
         string messageString = System.Text.Encoding.UTF8.GetString(message);
         
-        SocketConnection.SendRPCCall(5004u, senderModID, messageString, serverId);
+        SocketConnection.SendRPCCall(RPCCalleeCodes.NexusSendMessageToServer, senderModID, messageString, serverId);
     }
 
     public static void SendMessageToAllServers(object instance, Byte[] message)
     {
-        FieldInfo field1 = AccessTools.Field(instance.GetType(), "CrossServerModID");
+        FieldInfo modIdField = AccessTools.Field(instance.GetType(), "CrossServerModID");
 
-        if (field1 == null)
+        if (modIdField == null)
         {
             Plugin.Log.Error($"Could not find the CrossServerModID field for class {instance.GetType().FullName}");
             return;
         }
 
-        ushort senderModID = (ushort)field1.GetValue(instance);
+        ushort senderModID = (ushort)modIdField.GetValue(instance);
 
         string messageString = System.Text.Encoding.UTF8.GetString(message);
 
-        SocketConnection.SendRPCCall(5005u, senderModID, messageString);
+        SocketConnection.SendRPCCall(RPCCalleeCodes.NexusSendMessageToAllServers, senderModID, messageString);
     }
 }

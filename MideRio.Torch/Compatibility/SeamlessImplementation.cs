@@ -6,7 +6,7 @@ namespace MideRio.Torch.Compatability;
 // Players whose client runs Seamless answer a probe on its channel and are then moved without a reconnect.
 public static class SeamlessImplementation
 {
-    private const ushort Channel = 2936;
+    internal const ushort Channel = 2936;
 
     public static readonly HashSet<ulong> SeamlessUsers = [];
 

@@ -141,7 +141,7 @@ public class BoundaryManager : Manager
 
                     var data = MyAPIGateway.Utilities.SerializeToBinary(characterOb);
                     
-                    SocketConnection.SendRPCCall(2017, destSector.SectorId, (ulong)player.Identity.IdentityId, data);
+                    SocketConnection.SendRPCCall(RPCCalleeCodesPlayerID.SpawnCharacter, destSector.SectorId, (ulong)player.Identity.IdentityId, data);
                     
                     Transfer(player.Id.SteamId, destSector.SectorId);
                

@@ -50,7 +50,7 @@ internal class StartupManager : Manager
     {
         SocketConnection.OnLocalSectorReady();
         
-        SocketConnection.SendRPCCall(5001, (ulong)Sync.MyId);
+        SocketConnection.SendRPCCall(RPCCalleeCodes.SectorReady, Sync.MyId);
         
         if (Plugin.LocalSector is not null)
             Plugin.LocalSector.Online = true;
@@ -89,9 +89,9 @@ internal class StartupManager : Manager
                 return arg;
             }).ToList(), b.Plugin?.Name ?? "Torch")).ToList();
 
-        SocketConnection.SendRPCCall(5009, commands);
+        SocketConnection.SendRPCCall(RPCCalleeCodes.SectorCommands, commands);
 
-        MyAPIGateway.Multiplayer.RegisterSecureMessageHandler(2936,
+        MyAPIGateway.Multiplayer.RegisterSecureMessageHandler(SeamlessImplementation.Channel,
             SeamlessImplementation.HandleSeamlessMessage);
     }
 }
