@@ -54,7 +54,7 @@ namespace MideRio.Torch.Hooks
                 );
             
             
-            SocketConnection.SendRPCCall(1, msg);
+            SocketConnection.SendRPCCall((int)PacketId.FactionCreate, msg);
         }
 
         [HarmonyPatch(nameof(MyFactionCollection.FactionStateChangeSuccess))]
@@ -64,21 +64,21 @@ namespace MideRio.Torch.Hooks
             long toFactionId,
             long playerId)
         {
-            SocketConnection.SendRPCCall(2, action, fromFactionId, toFactionId, playerId);
+            SocketConnection.SendRPCCall((int)PacketId.FactionStateChangeSuccess, action, fromFactionId, toFactionId, playerId);
         }
 
         [HarmonyPatch(nameof(MyFactionCollection.AddDiscoveredFaction_Internal))]
         [HarmonyPostfix]
         public static void FactionDiscoveredPostfix(MyPlayer.PlayerId playerId, long factionId, bool triggerEvent)
         {
-            SocketConnection.SendRPCCall(3, playerId, factionId, triggerEvent);
+            SocketConnection.SendRPCCall((int)PacketId.FactionDiscovered, playerId, factionId, triggerEvent);
         }
         
         [HarmonyPatch(nameof(MyFactionCollection.ChangeAutoAcceptSuccess))]
         [HarmonyPostfix]
         public static void ChangeAutoAcceptPostfix(long factionId, bool autoAcceptMember, bool autoAcceptPeace)
         {
-            SocketConnection.SendRPCCall(4, factionId, autoAcceptMember, autoAcceptPeace);
+            SocketConnection.SendRPCCall((int)PacketId.FactionChangeAutoAccept, factionId, autoAcceptMember, autoAcceptPeace);
         }
 
         [HarmonyPatch(nameof(MyFactionCollection.EditFactionSuccess))]
@@ -116,35 +116,35 @@ namespace MideRio.Torch.Hooks
                 msgEdit.isNPCFaction
             );
             
-            SocketConnection.SendRPCCall(5, msg);
+            SocketConnection.SendRPCCall((int)PacketId.FactionEdit, msg);
         }
 
         [HarmonyPatch(nameof(MyFactionCollection.ChangeReputationBetweenFactions))]
         [HarmonyPostfix]
         public static void ChangeRepBetweenFactionsPostfix(long fromFactionId, long toFactionId, int reputation)
         {
-            SocketConnection.SendRPCCall(6, fromFactionId, toFactionId, reputation);
+            SocketConnection.SendRPCCall((int)PacketId.FactionChangeReputation, fromFactionId, toFactionId, reputation);
         }
         
         [HarmonyPatch(nameof(MyFactionCollection.AddFactionPlayerReputation))]
         [HarmonyPostfix]
         public static void AddFactionPlayerRepPostfix(long playerIdentityId, long factionId, int delta, bool propagate, bool adminChange)
         {
-            SocketConnection.SendRPCCall(7, playerIdentityId, factionId, delta, propagate, adminChange);
+            SocketConnection.SendRPCCall((int)PacketId.FactionPlayerReputation, playerIdentityId, factionId, delta, propagate, adminChange);
         }
         
         [HarmonyPatch(nameof(MyFactionCollection.ChangeRelationWithPlayer))]
         [HarmonyPostfix]
         public static void ChangePlayerRelationPostfix(long fromPlayerId, long toFactionId, MyRelationsBetweenFactions relation)
         {
-            SocketConnection.SendRPCCall(8, fromPlayerId, toFactionId, relation);
+            SocketConnection.SendRPCCall((int)PacketId.FactionPlayerChangeRelation, fromPlayerId, toFactionId, relation);
         }
 
         [HarmonyPatch(nameof(MyFactionCollection.ChangeReputationWithPlayer))]
         [HarmonyPostfix]
         public static void ChangePlayerReputationPostfix(long fromPlayerId, long toFactionId, int reputation)
         {
-            SocketConnection.SendRPCCall(9, fromPlayerId, toFactionId, reputation);
+            SocketConnection.SendRPCCall((int)PacketId.FactionPlayerChangeReputation, fromPlayerId, toFactionId, reputation);
         }
 
         [HarmonyPatch(nameof(MyFactionCollection.ForceRelationToPlayers))]
@@ -153,7 +153,7 @@ namespace MideRio.Torch.Hooks
         {
             if (!__result) //if faction was not affected, don't send rpc
                 return;
-            SocketConnection.SendRPCCall(10, faction.FactionId, playerId);
+            SocketConnection.SendRPCCall((int)PacketId.FactionForceRelationToPlayer, faction.FactionId, playerId);
         }
         
         
@@ -165,7 +165,7 @@ namespace MideRio.Torch.Hooks
         [HarmonyPostfix]
         public static void AddStationsPostfix(MyFaction __instance, MyStation station)
         {
-            SocketConnection.SendRPCCall(11, __instance.FactionId, new DatabaseEntities.Station
+            SocketConnection.SendRPCCall((int)PacketId.FactionAddStation, __instance.FactionId, new DatabaseEntities.Station
             {
                 Id = station.Id,
                 Type = (int)station.Type,

@@ -10,6 +10,7 @@ using Sandbox.Game.World;
 using MideRio.DatabaseEntities;
 using MideRio.PacketHandlers;
 using MideRio.Torch.Utils;
+using MideRio.RPC;
 
 namespace MideRio.Torch.Hooks;
 
@@ -20,13 +21,13 @@ class GpsHooks
     [HarmonyPostfix]
     static void AddGps(long identityId, MyGps gps)
     {
-        SocketConnection.SendRPCCall(3001u, identityId, ToGps(gps));
+        SocketConnection.SendRPCCall((int)PacketId.SendGpsAdded, identityId, ToGps(gps));
     }
     [HarmonyPatch(nameof(MyGpsCollection.DeleteGpsLocal))]
     [HarmonyPrefix]
     static void DeleteGpsLocal(long identityId, int gpsHash)
     {
-        SocketConnection.SendRPCCall(3002u, identityId, gpsHash);
+        SocketConnection.SendRPCCall((int)PacketId.SendGpsRemoved, identityId, gpsHash);
     }
     [HarmonyPatch(nameof(MyGpsCollection.ModifyGpsLocal))]
     [HarmonyTranspiler]
@@ -46,7 +47,7 @@ class GpsHooks
             new CodeInstruction(OpCodes.Ldloc_3),
             CodeInstruction.CallClosure<Action<long, int, MyGps>>((playerId, oldHash, gps) =>
             {
-                SocketConnection.SendRPCCall(3003u, playerId, ToGps(gps), oldHash);
+                SocketConnection.SendRPCCall((int)PacketId.SendGpsModified, playerId, ToGps(gps), oldHash);
             })
         });
 

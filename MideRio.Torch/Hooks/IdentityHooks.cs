@@ -7,6 +7,7 @@ using MideRio.DatabaseEntities;
 using MideRio.PacketHandlers;
 using MideRio.Torch.Utils;
 using VRage.Utils;
+using MideRio.RPC;
 
 namespace MideRio.Torch.Hooks;
 
@@ -19,7 +20,7 @@ static class IdentityHooks
     [HarmonyPrefix]
     static void OnChangeCharacterPrefix(MyIdentity __instance, MyCharacter character)
     {
-        SocketConnection.SendRPCCall(2020u, __instance.IdentityId, character?.EntityId ?? 0L);
+        SocketConnection.SendRPCCall(RPCCalleeCodesPlayerID.IdentityCharacterChanged, __instance.IdentityId, character?.EntityId ?? 0L);
         Log.Debug("Player {0} changed character to {1}", __instance.IdentityId, character?.EntityId);
     }
 }

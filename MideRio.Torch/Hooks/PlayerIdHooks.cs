@@ -26,6 +26,7 @@ using IMyMultiplayer = VRage.Game.ModAPI.IMyMultiplayer;
 using NewPlayerMessage = MideRio.PacketHandlers.NewPlayerMessage;
 using Torch.API;
 using VRage.GameServices;
+using MideRio.RPC;
 
 namespace MideRio.Torch.Hooks;
 
@@ -64,7 +65,7 @@ static class PlayerIdHooks
             MySession.Static.Players.RespawnComponent.CreateNewIdentity(parameters.DisplayName, playerId, parameters.CharacterModel, parameters.InitialPlayer);
         Log.Debug("New player request from {0}", parameters.ClientSteamId);
 
-        SocketConnection.SendRPCCall(2001u, new NewPlayerMessage(parameters.ClientSteamId,
+        SocketConnection.SendRPCCall(RPCCalleeCodesPlayerID.NewPlayer, new NewPlayerMessage(parameters.ClientSteamId,
             parameters.PlayerSerialId, parameters.DisplayName, parameters.CharacterModel, parameters.RealPlayer, parameters.InitialPlayer, parameters.IsWildlifeEntity));
     }
 
@@ -80,7 +81,7 @@ static class PlayerIdHooks
 
         var ob = identity.GetObjectBuilder();
 
-        SocketConnection.SendRPCCall(2002u, new IdentityPacket(ob.IdentityId, ob.DisplayName, ob.CharacterEntityId, ob.Model, ob.ColorMask is not { } c ? null : new Color((Vector3)ob.ColorMask.Value).PackedValue,
+        SocketConnection.SendRPCCall(RPCCalleeCodesPlayerID.NewIdentityCreation, new IdentityPacket(ob.IdentityId, ob.DisplayName, ob.CharacterEntityId, ob.Model, ob.ColorMask is not { } c ? null : new Color((Vector3)ob.ColorMask.Value).PackedValue,
             ob.BlockLimitModifier, ob.LastLoginTime, ob.LastLogoutTime, ob.SavedCharacters, !ob.LastDeathPosition.HasValue ? null : ob.LastDeathPosition.Value.ToSerializedVector(), ob.ActiveContracts, ob.TransferedPCUDelta), addToNpcs, sendToClients);
         if (identity.DisplayName is null)
             sendToClients = false;
@@ -88,32 +89,32 @@ static class PlayerIdHooks
 
     [HarmonyPatch(typeof(MyMultiplayerServerBase), "KickClient")]
     [HarmonyPostfix]
-    public static void KickClientPostfix(ulong userId, bool kicked, bool add) => SocketConnection.SendRPCCall(2003u, userId, kicked, add);
+    public static void KickClientPostfix(ulong userId, bool kicked, bool add) => SocketConnection.SendRPCCall(RPCCalleeCodesPlayerID.UserKick, userId, kicked, add);
     [HarmonyPatch(typeof(MyDedicatedServerBase), "BanClient")]
     [HarmonyPostfix]
-    public static void BanClientPostfix(ulong userId, bool banned) => SocketConnection.SendRPCCall(2004u, userId, banned);
+    public static void BanClientPostfix(ulong userId, bool banned) => SocketConnection.SendRPCCall(RPCCalleeCodesPlayerID.UserBan, userId, banned);
     [HarmonyPatch(typeof(MySession), nameof(MySession.SetUserPromoteLevel))]
     [HarmonyPostfix]
-    public static void PromoteUserPostfix(ulong steamId, MyPromoteLevel level) => SocketConnection.SendRPCCall(2005u, steamId, level);
+    public static void PromoteUserPostfix(ulong steamId, MyPromoteLevel level) => SocketConnection.SendRPCCall(RPCCalleeCodesPlayerID.UserPromote, steamId, level);
     [HarmonyPatch(typeof(MyGuiScreenAdminMenu), nameof(MyGuiScreenAdminMenu.AdminSettingsChanged))]
     [HarmonyPostfix]
     public static void AdminSettingsChangedPostfix(AdminSettingsEnum settings) {
         if (MyEventContext.Current.HasValidationFailed)
             return;
 
-        SocketConnection.SendRPCCall(2006u, MyEventContext.Current.Sender.Value, settings);
+        SocketConnection.SendRPCCall(RPCCalleeCodesPlayerID.AdminSettings, MyEventContext.Current.Sender.Value, settings);
     }
 
     [HarmonyPatch(typeof(MyMultiplayerBase), nameof(MyMultiplayerBase.RaiseClientJoined))]
     [HarmonyPostfix]
     public static void ClientJoinedPostfix(ulong changedUser, string userName) {
-        SocketConnection.SendRPCCall(2007u, (long)changedUser, userName);
+        SocketConnection.SendRPCCall(RPCCalleeCodesPlayerID.UserJoined, (long)changedUser, userName);
     }
 
     [HarmonyPatch(typeof(MyMultiplayerBase), nameof(MyMultiplayerBase.RaiseClientLeft))]
     [HarmonyPostfix]
     public static void ClientLeftPostfix(ulong changedUser, MyChatMemberStateChangeEnum stateChange) {
-        SocketConnection.SendRPCCall(2008u, (long)changedUser, stateChange);
+        SocketConnection.SendRPCCall(RPCCalleeCodesPlayerID.UserLeft, (long)changedUser, stateChange);
     }
 
     [HarmonyPatch(typeof(MyMultiplayerBase), "OnDisconnectedClient")]
@@ -186,16 +187,16 @@ static class PlayerIdHooks
 
         var steamId = MyEventContext.Current.Sender.Value;
         if (value && MySession.Static.HasPlayerCreativeRights(steamId))
-            SocketConnection.SendRPCCall(2009u, true, (long)steamId);
+            SocketConnection.SendRPCCall(RPCCalleeCodesPlayerID.UserToolsChange, true, (long)steamId);
         else
-            SocketConnection.SendRPCCall(2009u, false, (long)steamId);
+            SocketConnection.SendRPCCall(RPCCalleeCodesPlayerID.UserToolsChange, false, (long)steamId);
     }
 
     [HarmonyPatch(typeof(MyGuiScreenPlayers), nameof(MyGuiScreenPlayers.RequestPingsAndRefresh))]
     [HarmonyPrefix]
     public static bool PingsRequestPrefix()
     {
-        SocketConnection.SendRPCCall(2018u, (long)MyEventContext.Current.Sender.Value);
+        SocketConnection.SendRPCCall(RPCCalleeCodesPlayerID.PlayerPingsRequested, (long)MyEventContext.Current.Sender.Value);
         return false;
     }
 }

@@ -9,6 +9,7 @@ using Sandbox.Game.World;
 using MideRio.DatabaseEntities;
 using MideRio.PacketHandlers;
 using MideRio.Torch.Utils;
+using MideRio.RPC;
 
 namespace MideRio.Torch.Hooks;
 
@@ -28,7 +29,7 @@ static class StoreItemsHooks
 
     public static void Postfix(MyStation station)
     {
-        SocketConnection.SendRPCCall(13u, station.FactionId, station.Id,
+        SocketConnection.SendRPCCall((int)PacketId.FactionStoreChanged, station.FactionId, station.Id,
             station.StoreItems.Select(b => b.ToStoreItem()).ToList());
     }
 }

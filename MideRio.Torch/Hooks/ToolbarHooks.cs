@@ -11,6 +11,7 @@ using MideRio.Torch.Utils;
 using VRage.Game;
 using VRage.Game.ModAPI;
 using VRage.Network;
+using MideRio.RPC;
 
 namespace MideRio.Torch.Hooks;
 
@@ -21,7 +22,7 @@ static class ToolbarHooks
     [HarmonyPrefix]
     static void SlotClearRequestPrefix(int index)
     {
-        SocketConnection.SendRPCCall(4001u, (long)MyEventContext.Current.Sender.Value, index);
+        SocketConnection.SendRPCCall((int)RPCCalleeIDs.ToolbarSlotClear, (long)MyEventContext.Current.Sender.Value, index);
     }
 
     [HarmonyPatch(typeof(MyToolBarCollection), "OnChangeSlotItemRequest")]
@@ -29,7 +30,7 @@ static class ToolbarHooks
     static void SlotChangeRequestPrefix(int index, DefinitionIdBlit defId)
     {
         DatabaseEntities.Slot s = MyToolbarItemFactory.ObjectBuilderFromDefinition(MyDefinitionManager.Static.GetDefinition(defId)).ToSlot();
-        SocketConnection.SendRPCCall(4002u, (long)MyEventContext.Current.Sender.Value, index, s);
+        SocketConnection.SendRPCCall((int)RPCCalleeIDs.ToolbarSlotChange, (long)MyEventContext.Current.Sender.Value, index, s);
     }
 
     [HarmonyPatch(typeof(MyToolBarCollection), "OnNewToolbarRequest")]
@@ -40,6 +41,6 @@ static class ToolbarHooks
         {
             Slots = MySession.Static.Scenario.DefaultToolbar.Slots.ToSlots()
         };
-        SocketConnection.SendRPCCall(4003u, (long)MyEventContext.Current.Sender.Value, toolbar);
+        SocketConnection.SendRPCCall((int)RPCCalleeIDs.NewToolbar, (long)MyEventContext.Current.Sender.Value, toolbar);
     }
 }

@@ -20,7 +20,7 @@ public static class SavePatches
     {
         __result = false;
         snapshot = null;
-        return RPCCallResolver.ExecutingMethods.Contains(5012u);
+        return RPCCallResolver.ExecutingMethods.Contains(RPCCalleeCodes.Save);
     }
 
     //Disables entities from being included into the world
@@ -63,7 +63,7 @@ public static class SavePatches
             {
                 patching = true;
                 
-                yield return new CodeInstruction(OpCodes.Ldc_I4, 5011);
+                yield return new CodeInstruction(OpCodes.Ldc_I4, (int)RPCCalleeCodes.SaveRequest);
                 yield return CodeInstruction.Call(typeof(Array), nameof(Array.Empty), Type.EmptyTypes,
                     [typeof(Object)]);
                 yield return CodeInstruction.Call(typeof(SocketConnection), nameof(SocketConnection.SendRPCCall));
@@ -89,7 +89,7 @@ public static class SavePatches
     private static bool SaveCommandPrefix(CommandModule __instance)
     {
         __instance.Context.Respond("Requesting save from sector controller");
-        SocketConnection.SendRPCCall(5011u);
+        SocketConnection.SendRPCCall(RPCCalleeCodes.SaveRequest);
         return false;
     }
 
@@ -101,7 +101,7 @@ public static class SavePatches
             return true;
         
         __instance.Context.Respond("Requesting restart from sector controller");
-        SocketConnection.SendRPCCall(5013u);
+        SocketConnection.SendRPCCall(RPCCalleeCodes.RestartRequest);
         return false;
     }
 }

@@ -30,6 +30,7 @@ using VRage.Network;
 using VRage.ObjectBuilders;
 using VRageMath;
 using Sandbox.Game.Entities.Blocks;
+using MideRio.RPC;
 
 namespace MideRio.Torch.Utils
 {
@@ -219,7 +220,7 @@ namespace MideRio.Torch.Utils
                 // Kill players
                 foreach (var id in steamIdsToKill)
                 {
-                    SocketConnection.SendRPCCall(2016u, id);
+                    SocketConnection.SendRPCCall(RPCCalleeCodesPlayerID.ClearIdentityCharacters, id);
                 }
             }
             catch (Exception e)
