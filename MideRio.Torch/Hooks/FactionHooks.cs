@@ -20,7 +20,7 @@ namespace MideRio.Torch.Hooks
     [HarmonyPatch(typeof(MyFactionCollection))]
     class FactionHooks
     {
-        [HarmonyPatch((nameof(MyFactionCollection.FactionCreationFinished)))]
+        [HarmonyPatch(nameof(MyFactionCollection.FactionCreationFinished))]
         [HarmonyPostfix]
         public static void FactionCreationFinished(long factionId,
             long founderId,

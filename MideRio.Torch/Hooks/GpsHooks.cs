@@ -63,11 +63,11 @@ class GpsHooks
             Description = gps.Description,
             ShowOnHud = gps.ShowOnHud,
             AlwaysVisible = gps.AlwaysVisible,
-            Position = VrageTypeConvert.ToSerializedVector(gps.Coords),
+            Position = gps.Coords.ToSerializedVector(),
             ContractId = gps.ContractId == 0 ? null : gps.ContractId,
             EntityId = gps.EntityId == 0 ? null : gps.EntityId,
             Hash = gps.Hash,
-            Color = VrageTypeConvert.ToSerializedVector(gps.GPSColor.ToVector3()),
+            Color = gps.GPSColor.ToVector3().ToSerializedVector(),
             DiscardTime = gps.DiscardAt is null ? null : DateTime.Now + (gps.DiscardAt.Value - MySession.Static.ElapsedPlayTime),
             IsObjective = gps.IsObjective,
             IsContainerGps = gps.IsContainerGPS

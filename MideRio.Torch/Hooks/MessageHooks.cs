@@ -29,8 +29,8 @@ namespace MideRio.Torch.Hooks;
 
 static class MessageHooks
 {
-	public static void OnChatMessage(TorchChatMessage msg, ref bool a) {
+	public static void OnChatMessage(TorchChatMessage msg, ref bool consumed) {
 		SocketConnection.SendRPCCall(6252u, new PacketHandlers.ChatMessage(msg.Timestamp, msg.Author, msg.Message, msg.Channel, msg.Target, msg.Font, msg.Color.PackedValue,
-			msg.AuthorSteamId == null ? null : (long)msg.AuthorSteamId.GetValueOrDefault()));
+			(long?)msg.AuthorSteamId));
 	}
 }

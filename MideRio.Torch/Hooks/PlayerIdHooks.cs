@@ -81,7 +81,7 @@ static class PlayerIdHooks
 
         var ob = identity.GetObjectBuilder();
 
-        SocketConnection.SendRPCCall(RPCCalleeCodesPlayerID.NewIdentityCreation, new IdentityPacket(ob.IdentityId, ob.DisplayName, ob.CharacterEntityId, ob.Model, ob.ColorMask is not { } c ? null : new Color((Vector3)ob.ColorMask.Value).PackedValue,
+        SocketConnection.SendRPCCall(RPCCalleeCodesPlayerID.NewIdentityCreation, new IdentityPacket(ob.IdentityId, ob.DisplayName, ob.CharacterEntityId, ob.Model, ob.ColorMask is null ? null : new Color((Vector3)ob.ColorMask.Value).PackedValue,
             ob.BlockLimitModifier, ob.LastLoginTime, ob.LastLogoutTime, ob.SavedCharacters, !ob.LastDeathPosition.HasValue ? null : ob.LastDeathPosition.Value.ToSerializedVector(), ob.ActiveContracts, ob.TransferedPCUDelta), addToNpcs, sendToClients);
         if (identity.DisplayName is null)
             sendToClients = false;
@@ -173,8 +173,7 @@ static class PlayerIdHooks
     [HarmonyPrefix]
     static void ClientAddPrefix(ulong sender)
     {
-        bool? b = Sync.Clients?.HasClient(sender);
-        if (b.HasValue && b.GetValueOrDefault())
+        if (Sync.Clients?.HasClient(sender) == true)
             Sync.Clients.RemoveClient(sender);
     }
 

@@ -13,7 +13,7 @@ public class AntiPvEPatches
     //Remove all Pirate faction/entity generation.
     [HarmonyPatch(typeof(MyPirateAntennas), nameof(MyPirateAntennas.BeforeStart))]
     [HarmonyPrefix]
-    private static bool FuckYou()
+    private static bool DisablePirateAntennasPrefix()
     {
         return false;
     }
@@ -21,19 +21,19 @@ public class AntiPvEPatches
     //Remove default faction generation.
     [HarmonyPatch(typeof(MyFactionCollection), nameof(MyFactionCollection.CreateDefaultFactions))]
     [HarmonyPrefix]
-    private static bool FuckYou2()
+    private static bool DisableDefaultFactionsPrefix()
     {
         return false;
     }
     
     //disables pirate faction generation.
     [ReflectedSetter(Name = "GenerateFactionsOnStart")]
-    private static readonly Action<MySessionComponentEconomy, bool> GenerateFucktionsSetter;
+    private static readonly Action<MySessionComponentEconomy, bool> GenerateFactionsSetter;
     
     [HarmonyPatch(typeof(MySessionComponentEconomy), nameof(MySessionComponentEconomy.BeforeStart))]
     [HarmonyPrefix]
-    private static void FuckYou3(MySessionComponentEconomy __instance)
+    private static void DisableFactionGenerationPrefix(MySessionComponentEconomy __instance)
     {
-        GenerateFucktionsSetter(__instance, false);
+        GenerateFactionsSetter(__instance, false);
     }
 }

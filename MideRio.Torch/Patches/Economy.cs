@@ -42,7 +42,7 @@ static class EconomyPatch
     private static bool GenerateStationsPrefix(MyStationCellGenerator __instance, Vector3I cellId, ref MyProceduralCell __result)
     {
         MyProceduralCell procCell = new MyProceduralCell(cellId, __instance.CELL_SIZE);
-        bool flag = false;
+        bool stationAdded = false;
         foreach (MyStation station in MySession.Static.Factions.SelectMany(b => b.Value.Stations))
         {
             if (procCell.BoundingVolume.Contains(station.Position) != ContainmentType.Contains || station.Position == Vector3D.Zero || SectorTree.GetSector(station.Position) != Plugin.LocalSector)
@@ -53,9 +53,9 @@ static class EconomyPatch
                 UserData = station,
                 Params = { Type = MyObjectSeedType.Station, Generated = station.StationEntityId != 0L }
             });
-            flag = true;
+            stationAdded = true;
         }
-        if (!flag)
+        if (!stationAdded)
             return false;
         __result = procCell;
         return false;

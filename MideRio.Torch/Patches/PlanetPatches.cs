@@ -40,12 +40,12 @@ public static class PlanetPatches
             SectorTree.GetSector(planetBuilder.PositionAndOrientation?.Position ?? new SerializableVector3D()) != Plugin.LocalSector)
         {
             FakePlanetBuilders.Add(planetBuilder);
-            var fallof = planetBuilder.MinimumSurfaceRadius;
+            var minRadius = planetBuilder.MinimumSurfaceRadius;
             var maxHill = planetBuilder.MaximumHillRadius;
             var falloff = planetBuilder.GravityFalloff;
             var surfaceGravity = planetBuilder.SurfaceGravity;
             var positionVec = planetBuilder.PositionAndOrientation?.Position ?? new SerializableVector3D();
-            MyGravityProviderSystem.AddNaturalGravityProvider(new FakePlanet(fallof, maxHill, falloff, surfaceGravity,
+            MyGravityProviderSystem.AddNaturalGravityProvider(new FakePlanet(minRadius, maxHill, falloff, surfaceGravity,
                 positionVec));
             success = true;
             return false;
@@ -72,8 +72,7 @@ public static class PlanetPatches
             _intensity = intensity;
             _position = position;
 
-            var num1 = 1.0 / _falloff;
-            var limit = (float)(maxRadius * Math.Pow(intensity / 0.05, num1));
+            var limit = (float)(maxRadius * Math.Pow(intensity / 0.05, 1.0 / _falloff));
 
             _gravityLimitSq = limit * limit;
             _gravityLimit = limit;

@@ -29,9 +29,9 @@ static partial class ReplicationPatch
 
         list.InsertRange(index, new[]
         {
-            new CodeInstruction(OpCodes.Ldarg_1, null),
-            new CodeInstruction(OpCodes.Ldloc_0, null),
-            new CodeInstruction(OpCodes.Ldloc_1, null),
+            new CodeInstruction(OpCodes.Ldarg_1),
+            new CodeInstruction(OpCodes.Ldloc_0),
+            new CodeInstruction(OpCodes.Ldloc_1),
             CodeInstruction.CallClosure<Action<MyPacket, long, bool>>((packet,entityId,add) =>
             {
                 var sender = packet.Sender.Id;

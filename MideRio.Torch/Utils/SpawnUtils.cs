@@ -49,7 +49,7 @@ namespace MideRio.Torch.Utils
             }
             return true;
         }
-        public static readonly Action<ulong, int, bool, bool> OnSetPlayerDeadSuccess = AccessTools.MethodDelegate<Action<ulong, int, bool, bool>>(AccessTools.Method(typeof(MyPlayerCollection), "OnSetPlayerDeadSuccess",null,null));
+        public static readonly Action<ulong, int, bool, bool> OnSetPlayerDeadSuccess = AccessTools.MethodDelegate<Action<ulong, int, bool, bool>>(AccessTools.Method(typeof(MyPlayerCollection), "OnSetPlayerDeadSuccess"));
         public static readonly ConcurrentDictionary<ulong, RespawnMessage> RespawnQueue = new ConcurrentDictionary<ulong, RespawnMessage>();
         static SpawnUtils()
         {
@@ -68,9 +68,7 @@ namespace MideRio.Torch.Utils
         {
             var safezone = MyEntities.GetEntitiesInSphere(ref sphere).OfType<MySafeZone>().FirstOrDefault();
 
-            var resultMethod = MyEntities.FindFreePlaceCustom(pos, (float)sphere.Radius, 20, 5, 1, 0, safezone);
-
-            return resultMethod;
+            return MyEntities.FindFreePlaceCustom(pos, (float)sphere.Radius, 20, 5, 1, 0, safezone);
         }
 
         private static Vector3D? FreePlace(BoundingSphereD sphere, Vector3D pos)
@@ -109,14 +107,14 @@ namespace MideRio.Torch.Utils
             obstacles.AddRange(temp.Select(b => b.BoundingVolume));
             temp.Clear();
             MyProceduralWorldGenerator.Static.GetAllInSphere<MyStationCellGenerator>(new BoundingSphereD(gridBox.Center, gridBox.HalfExtents.AbsMax()), temp);
-            foreach (MyStation obj2 in from x in temp.Select(x => x.UserData as MyStation)
+            foreach (MyStation station in from x in temp.Select(x => x.UserData as MyStation)
                                        where x != null
                                        select x)
             {
-                BoundingBoxD boundingBoxD = new BoundingBoxD(obj2.Position - MyStation.SAFEZONE_SIZE, obj2.Position + MyStation.SAFEZONE_SIZE);
-                if (boundingBoxD.Contains(result) != ContainmentType.Disjoint)
+                BoundingBoxD stationBox = new BoundingBoxD(station.Position - MyStation.SAFEZONE_SIZE, station.Position + MyStation.SAFEZONE_SIZE);
+                if (stationBox.Contains(result) != ContainmentType.Disjoint)
                 {
-                    obstacles.Add(boundingBoxD);
+                    obstacles.Add(stationBox);
                 }
             }
             temp.Clear();
@@ -231,15 +229,15 @@ namespace MideRio.Torch.Utils
 
         private static void RemapLandingGears(IEnumerable<MyObjectBuilder_CubeGrid> cubeGrids)
         {
-            foreach (var cockpit in cubeGrids.SelectMany(b => b.CubeBlocks.OfType<MyObjectBuilder_LandingGear>()))
+            foreach (var landingGear in cubeGrids.SelectMany(b => b.CubeBlocks.OfType<MyObjectBuilder_LandingGear>()))
             {
-                cockpit.AutoLock = true;
-                cockpit.IsLocked = false;
-                cockpit.MasterToSlave = null;
-                cockpit.GearPivotPosition = null;
-                cockpit.OtherPivot = null;
-                cockpit.AttachedEntityId = null;
-                cockpit.LockMode = LandingGearMode.Unlocked;
+                landingGear.AutoLock = true;
+                landingGear.IsLocked = false;
+                landingGear.MasterToSlave = null;
+                landingGear.GearPivotPosition = null;
+                landingGear.OtherPivot = null;
+                landingGear.AttachedEntityId = null;
+                landingGear.LockMode = LandingGearMode.Unlocked;
             }
         }
 
@@ -331,9 +329,9 @@ namespace MideRio.Torch.Utils
             int completed = 0;
             if (entities.Count == 0)
                 task.SetResult(collection);
-            foreach (var obj2 in entities)
+            foreach (var gridBuilder in entities)
             {
-                MyEntities.CreateAsync(obj2, false, e =>
+                MyEntities.CreateAsync(gridBuilder, false, e =>
                 {
                     if (e is MyCubeGrid grid)
                         collection.Add(grid);
