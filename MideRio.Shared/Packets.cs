@@ -10,7 +10,6 @@ public enum PacketOperation
     AllSectors,
     AddSector,
     InitialSync,
-    InitSyncPacket = InitialSync,
     UpdateSector,
     GridTransfer,
     SpawnGrid,

@@ -37,11 +37,11 @@ namespace MideRio.Torch.RPC
                 case ChatChannel.Global:
                 case ChatChannel.GlobalScripted:
                     //target is ignored
-                    targets.Add((long)0);
+                    targets.Add(0);
                     break;
                 case ChatChannel.Private:
                 case ChatChannel.NoFaction:
-                    targets.Add((long)msg.Target);
+                    targets.Add(msg.Target);
                     break;
                 case ChatChannel.Faction:
                     var faction = MySession.Static.Factions[msg.Target];
@@ -51,7 +51,7 @@ namespace MideRio.Torch.RPC
                     break;
             }
 
-            var express = new ScriptedChatMsg()
+            var scriptedMessage = new ScriptedChatMsg()
             {
                 Text = msg.Message,
                 Author = author,
@@ -65,8 +65,8 @@ namespace MideRio.Torch.RPC
             };
             foreach (var target in targets)
             {
-                express.Target =  target;
-                MyMultiplayerBase.SendScriptedChatMessage(ref express);
+                scriptedMessage.Target =  target;
+                MyMultiplayerBase.SendScriptedChatMessage(ref scriptedMessage);
             }
 
             bool isLocal()

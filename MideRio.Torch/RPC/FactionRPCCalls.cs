@@ -87,7 +87,7 @@ internal class FactionRPCCalls
 	public static void OnEditFaction(AddFactionMessage msgEdit)
 	{
 		Plugin.Log.Info($"Faction edited: {msgEdit.FactionName}, {msgEdit}");
-		using (MyEventContext.Token token = MyEventContext.Set(new EndpointId((ulong)msgEdit.FounderId)))
+		using (MyEventContext.Set(new EndpointId((ulong)msgEdit.FounderId)))
 		{
 			EditFactionRequest(new MyFactionCollection.AddFactionMsg
 			{

@@ -262,7 +262,7 @@ namespace MideRio.Torch.RPC
                 PrefferedCameraPosition = b.PreferredCameraPosition.ToVec()
             }, sourceSector)).ToList();
 
-            var allPoints = MideRio.Torch.Patches.RefreshRespawnPointPatch.RespawnPointsCache.AddOrUpdate(playerId, extraPoints, (_, list) =>
+            var allPoints = RefreshRespawnPointPatch.RespawnPointsCache.AddOrUpdate(playerId, extraPoints, (_, list) =>
             {
                 list.AddRange(extraPoints);
                 return list;

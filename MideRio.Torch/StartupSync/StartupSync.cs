@@ -66,7 +66,7 @@ public static class StartupSync
 
         while (MissingData == null)
         {
-            SocketConnection.SendPacket(PacketOperation.InitSyncPacket, JsonSerializer.SerializeToUtf8Bytes(new InitSyncPacket()
+            SocketConnection.SendPacket(PacketOperation.InitialSync, JsonSerializer.SerializeToUtf8Bytes(new InitSyncPacket()
             {
                 Data = data
             }));

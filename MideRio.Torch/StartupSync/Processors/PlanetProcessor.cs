@@ -59,7 +59,7 @@ internal class PlanetProcessor : IProcessor
 
             var generatorDefinition = MyDefinitionManager.Static.GetDefinition<MyPlanetGeneratorDefinition>(v.SubtypeName);
             var planetStorageProvider = new MyPlanetStorageProvider();
-            planetStorageProvider.Init((long)v.Seed, generatorDefinition, v.Radius, true);
+            planetStorageProvider.Init(v.Seed, generatorDefinition, v.Radius, true);
 
             var storage = new MyOctreeStorage(planetStorageProvider, planetStorageProvider.StorageSize);
             var radius = v.Radius;
