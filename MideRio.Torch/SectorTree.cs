@@ -55,11 +55,8 @@ public static class SectorTree
         }
         else
         {
-            List<SerializedSector> source = root.Children ?? (root.Children = []);
-            using var enumerator = new List<SerializedSector>(source).GetEnumerator();
-            while (enumerator.MoveNext())
+            foreach (var child in new List<SerializedSector>(root.Children ??= []))
             {
-                SerializedSector child = enumerator.Current;
                 if (sector.SectorRadius < child.SectorRadius
                     && SerializedVector3D.DistanceSquared(sector.SectorCenter, child.SectorCenter) <=
                     child.SectorRadius *
